@@ -564,12 +564,12 @@ namespace VGRecoveryServer.Client
                         List<SessionType> newSessions = response.Response["sessions"].ToObject<List<SessionType>>();
                         foreach (SessionType session in newSessions)
                         {
-                            if (session.op == ResponseTypeSessionsOperation.CREATED) //new element
+                            if (session.op == ResponseTypeSessionsOperation.ADD) //new element
                             {
                                 session.op = null;
                                 sessions.Insert(0, session);
                             }
-                            else if (session.op == ResponseTypeSessionsOperation.DELETED) //deleted element
+                            else if (session.op == ResponseTypeSessionsOperation.REMOVE) //deleted element
                             {
                                 foreach (SessionType oldSession in sessions)
                                 {
@@ -1063,7 +1063,7 @@ namespace VGRecoveryServer.Client
         {
             try
             {
-                OpenFileChooser(FileItemType.DAMAGED);
+                OpenFileChooser(FileItemType.FILE);
             }
             catch (Exception ex)
             {
@@ -1302,7 +1302,7 @@ namespace VGRecoveryServer.Client
                 SessionType session = (sender as ListBox).SelectedItem as SessionType;
                 if (session != null)
                 {
-                    if (session.st == EnumState.SETUP)
+                    if (session.st == EnumState.INIT)
                     {
                         UploadGUID = session.gd;
                         UpdateUploadView();
@@ -1369,7 +1369,7 @@ namespace VGRecoveryServer.Client
             try
             {
                 ImageType image = (sender as Button).DataContext as ImageType;
-                if (image != null && image.Checkout != CheckoutState.DONE)
+                if (image != null && image.Checkout != CheckoutState.BOUGHT)
                 {
                     var result = await Connector.DoRequest("MOB_TOGGLECHECKOUT", null, image.Group.Guid, new JObject(new JProperty("i", image.Index)));
                     if (result.Success)
@@ -1418,7 +1418,7 @@ namespace VGRecoveryServer.Client
         {
             try
             {
-                if (Connector.ClientType != ClientType.ADMIN && Connector.ClientType != ClientType.SPECIAL)
+                if (Connector.ClientType == ClientType.CUSTOMER_TRIAL)
                 {
                     if (MessageBox.Show(Properties.Resources.DOWNLOAD_NOT_IN_TRIAL, Properties.Resources.MSG_INFO, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                     {

@@ -50,7 +50,7 @@ namespace VGRecoveryServer.Common.Client
                     // A negative counter means error, zero means idle and a positive value is the
                     // number of requests in flight.
                     lock (cloudUploadCounter)
-                        return cloudUploadCounter.Value < 0 ? CloudState.ERROR : cloudUploadCounter.Value == 0 ? CloudState.READY : CloudState.UPLOAD;
+                        return cloudUploadCounter.Value < 0 ? CloudState.ERROR : cloudUploadCounter.Value == 0 ? CloudState.OK : CloudState.LOAD;
                 }
                 catch (Exception ex)
                 {
@@ -224,7 +224,7 @@ namespace VGRecoveryServer.Common.Client
             }
         }
 
-        public async Task<ServerResponse> DoRequest(string command, string cid, string guid, JObject parameter, byte[] body)
+        public async Task<ServerResponse> DoRequest(string command, string cid, string guid = null, JObject parameter = null, byte[] body = null)
         {
             // Before the startup checks pass, the request fails as NOK without touching the
             // network.
