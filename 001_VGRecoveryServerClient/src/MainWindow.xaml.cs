@@ -851,7 +851,7 @@ namespace VGRecoveryServer.Client
 
                 foreach (RequestTypeSessionFile file in addFile)
                 {
-                    if (!MAX_DATA_CARRIER_SIZE_NOLIMIT && file.sz > MAX_DATA_CARRIER_SIZE)
+                    if (!MAX_DATA_CARRIER_SIZE_NOLIMIT && file.ct * file.sz > MAX_DATA_CARRIER_SIZE)
                     {
                         MessageBox.Show(Properties.Resources.MEMORY_CARD_TO_BIG, Properties.Resources.MSG_INFO, MessageBoxButton.OK, MessageBoxImage.Warning);
                         continue;
