@@ -140,7 +140,7 @@ namespace VGRecoveryServer.Stub
                     }
                     output = Encoding.UTF8.GetBytes(result);
                 }
-                else if (request.HttpMethod == "GET" && request.QueryString["cmd"] == "MOB_GETDOWNLOAD")
+                else if (request.HttpMethod == "GET" && command == "MOB_GETDOWNLOAD")
                 {
                     output = Download(request.QueryString["guid"], request.QueryString["i"], out contentType);
                     result = contentType;
@@ -152,7 +152,7 @@ namespace VGRecoveryServer.Stub
                     {
                         // MOB_LOAD sends its parameters in the query and the chunk as the body.
                         JObject parameter = new JObject();
-                        if (request.QueryString["cmd"] != null)
+                        if (command != null)
                             foreach (string key in request.QueryString.AllKeys)
                                 parameter[key] = request.QueryString[key];
                         else
@@ -180,7 +180,8 @@ namespace VGRecoveryServer.Stub
         private JObject Command(string command, JObject p, byte[] body)
         {
             string cid = (string)p["cid"];
-            ClientRecord client = cid != null && Clients.ContainsKey(cid) ? Clients[cid] : null;
+            ClientRecord client;
+            Clients.TryGetValue(cid ?? "", out client);
             SessionRecord session = null;
             if (p["guid"] != null && !sessions.TryGetValue((string)p["guid"], out session))
                 return Reply(ResponseState.NOK);
