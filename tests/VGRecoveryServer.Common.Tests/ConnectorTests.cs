@@ -173,15 +173,49 @@ namespace VGRecoveryServer.Common.Tests
         }
 
         [Fact]
-        public async Task SendError_ReachesServerLogAndIsCleared_StaysWhenSendFails()
+        public async Task DoRequest_WithBody_PutsParametersInQueryAndPostsTheBody()
         {
             TestClient client = new TestClient();
             Connector connector = await fixture.Start(client);
+            string guid = (await connector.DoRequest("MOB_NEWSESSION", client.ClientID, null, new JObject { { "source", "WIN32" }, { "ln", "en" } })).Property("guid");
+            byte[] bytes = { 0xFF, 0xD8, 0x01, 0x02, 0xFF, 0xD9 };
+            JArray files = JArray.FromObject(new[] { new RequestTypeSessionFile(bytes.Length, 1, "a.jpg".ToBase64(), "C:\\a.jpg".ToBase64(), FileItemType.FILE) });
+            await connector.DoRequest("MOB_ADDFILES", null, guid, new JObject { { "files", files } });
+            Assert.True((await connector.DoRequest("MOB_STARTUPLOAD", null, guid)).Success);
 
-            client.Error = " --- sent";
-            await connector.SendError();
-            Assert.Contains(fixture.Server.ClientLog, line => line.EndsWith("error: W3.5.0 - tests -  --- sent"));
-            Assert.Equal("", client.Error);
+            ServerResponse response = await connector.DoRequest("MOB_LOAD", client.ClientID, guid, new JObject { { "fg", "" }, { "tk", "" }, { "md", 0 } }, new byte[0]);
+
+            Assert.True(response.Success);
+            Assert.Equal("0", response.Property("cr"));
+            Assert.Equal(bytes.Length.ToString(), response.Property("ct"));
+            string fg = response.Property("fg"), tk = response.Property("tk");
+            Assert.False(string.IsNullOrEmpty(tk));
+            Assert.Matches("^POST /VG_Recovery_Server_DEBUG/\\(S\\(\\w+\\)\\)/Api\\.ashx\\?cmd=MOB_LOAD&cid=" + client.ClientID + "&guid=" + guid + "&fg=&tk=&md=0 ", fixture.Requests.Last(r => r.Contains("&guid=" + guid + "&")));
+
+            response = await connector.DoRequest("MOB_LOAD", client.ClientID, guid, new JObject { { "fg", fg }, { "tk", tk }, { "md", 0 } }, bytes);
+
+            Assert.Equal(ResponseState.NOK, response.State);
+            ResponseTypeSessions session = Assert.Single((await connector.DoRequest("MOB_GETSESSIONS", client.ClientID, null, new JObject { { "sessions", new JArray() } })).Response["sessions"].ToObject<ResponseTypeSessions[]>());
+            Assert.Equal(guid, session.gd);
+            Assert.Equal(EnumState.FINISHED, session.st);
+            Assert.Equal(100, session.pr);
+        }
+
+        [Fact]
+        public async Task SendError_ReachesServerLogAndIsCleared_StaysWhenSendFails()
+        {
+            // Job 14: the error gathered before start-up is sent by the loop that StartBackgroundDeamon starts.
+            TestClient client = new TestClient { Error = " --- sent" };
+            Connector connector = await fixture.Start(client);
+
+            bool sent = false;
+            for (int i = 0; i < 100 && !sent; i++)
+            {
+                await Task.Delay(50);
+                lock (fixture.Server)
+                    sent = client.Error == "" && fixture.Server.ClientLog.Any(line => line == client.ClientID + " error: W3.5.0 - tests -  --- sent");
+            }
+            Assert.True(sent);
 
             fixture.Server.Stop();
             try
