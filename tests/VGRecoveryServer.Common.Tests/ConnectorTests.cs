@@ -141,9 +141,7 @@ namespace VGRecoveryServer.Common.Tests
         {
             TestClient client = new TestClient();
             Connector connector = await fixture.Start(client);
-            string guid = (await connector.DoRequest("MOB_NEWSESSION", client.ClientID, null, new JObject { { "source", "WIN32" }, { "ln", "en" } })).Property("guid");
-            JArray files = JArray.FromObject(Enumerable.Range(1, 4).Select(i => new RequestTypeSessionFile(10, 1, (i + ".jpg").ToBase64(), ("C:\\" + i + ".jpg").ToBase64(), FileItemType.FILE)));
-            await connector.DoRequest("MOB_ADDFILES", null, guid, new JObject { { "files", files } });
+            string guid = await fixture.NewSession(connector, client.ClientID, Enumerable.Range(1, 4).Select(i => new RequestTypeSessionFile(10, 1, (i + ".jpg").ToBase64(), ("C:\\" + i + ".jpg").ToBase64(), FileItemType.FILE)));
 
             ServerResponse response = await connector.DoRequest("MOB_STARTUPLOAD", null, guid);
 
@@ -177,10 +175,8 @@ namespace VGRecoveryServer.Common.Tests
         {
             TestClient client = new TestClient();
             Connector connector = await fixture.Start(client);
-            string guid = (await connector.DoRequest("MOB_NEWSESSION", client.ClientID, null, new JObject { { "source", "WIN32" }, { "ln", "en" } })).Property("guid");
             byte[] bytes = { 0xFF, 0xD8, 0x01, 0x02, 0xFF, 0xD9 };
-            JArray files = JArray.FromObject(new[] { new RequestTypeSessionFile(bytes.Length, 1, "a.jpg".ToBase64(), "C:\\a.jpg".ToBase64(), FileItemType.FILE) });
-            await connector.DoRequest("MOB_ADDFILES", null, guid, new JObject { { "files", files } });
+            string guid = await fixture.NewSession(connector, client.ClientID, new[] { new RequestTypeSessionFile(bytes.Length, 1, "a.jpg".ToBase64(), "C:\\a.jpg".ToBase64(), FileItemType.FILE) });
             Assert.True((await connector.DoRequest("MOB_STARTUPLOAD", null, guid)).Success);
 
             ServerResponse response = await connector.DoRequest("MOB_LOAD", client.ClientID, guid, new JObject { { "fg", "" }, { "tk", "" }, { "md", 0 } }, new byte[0]);

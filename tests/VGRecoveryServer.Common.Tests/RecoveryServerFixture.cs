@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using VGRecoveryServer.Common.Client;
 using VGRecoveryServer.Common.Server;
 using VGRecoveryServer.Stub;
@@ -43,6 +45,16 @@ namespace VGRecoveryServer.Common.Tests
             Connector connector = new Connector(client, TaskScheduler.Default);
             await connector.StartBackgroundDeamon();
             return connector;
+        }
+
+        /// <summary>
+        /// A new session of the client's, holding the given files; its guid.
+        /// </summary>
+        public async Task<string> NewSession(Connector connector, string clientID, IEnumerable<RequestTypeSessionFile> files)
+        {
+            string guid = (await connector.DoRequest("MOB_NEWSESSION", clientID, null, new JObject { { "source", "WIN32" }, { "ln", "en" } })).Property("guid");
+            await connector.DoRequest("MOB_ADDFILES", null, guid, new JObject { { "files", JArray.FromObject(files) } });
+            return guid;
         }
 
         public void Dispose()
