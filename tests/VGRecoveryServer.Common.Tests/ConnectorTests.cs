@@ -1,9 +1,12 @@
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using VGRecoveryServer.Common.Client;
 using VGRecoveryServer.Common.Server;
+using VGRecoveryServer.Stub;
 using Xunit;
 
 namespace VGRecoveryServer.Common.Tests
@@ -195,6 +198,40 @@ namespace VGRecoveryServer.Common.Tests
             Assert.Equal(guid, session.gd);
             Assert.Equal(EnumState.FINISHED, session.st);
             Assert.Equal(100, session.pr);
+        }
+
+        [Fact]
+        public async Task DoRequest_WithBody_BlankReplyIsRetriedWithTheSameQuery()
+        {
+            TestClient client = new TestClient();
+            Connector connector = await fixture.Start(client);
+            fixture.Server.Stop();
+            // In the stand-in's place: a server that answers the first request blank and the next one OK.
+            HttpListener blank = new HttpListener();
+            blank.Prefixes.Add(RecoveryServer.API_PREFIX);
+            blank.Start();
+            try
+            {
+                Task<ServerResponse> request = connector.DoRequest("MOB_LOAD", client.ClientID, "G", new JObject { { "fg", "F" }, { "tk", "T" }, { "md", 0 } }, new byte[] { 1 });
+                string[] queries = new string[2];
+                for (int i = 0; i < 2; i++)
+                {
+                    HttpListenerContext context = await blank.GetContextAsync();
+                    queries[i] = context.Request.Url.Query;
+                    byte[] answer = Encoding.UTF8.GetBytes(i == 0 ? "" : "{\"st\":\"0\"}");
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+
+                Assert.True((await request).Success);
+                Assert.Equal("?cmd=MOB_LOAD&cid=" + client.ClientID + "&guid=G&fg=F&tk=T&md=0", queries[0]);
+                Assert.Equal(queries[0], queries[1]);
+            }
+            finally
+            {
+                blank.Close();
+                fixture.Server.Start();
+            }
         }
 
         [Fact]

@@ -216,11 +216,12 @@ namespace VGRecoveryServer.Common.Client
         {
             if (!string.IsNullOrEmpty(client.Error))
             {
-                var response = await DoRequest("MOB_STORE_CLIENT_LOG", client.ClientID, null, new JObject { { "type", "error" }, { "msg", client.VERSION + "." + client.REVISION + " - " + client.OSVERSION + " - " + client.Error } }, null);
-                // The error text is cleared only after a successful upload, so a failed send is
-                // retried in the next cycle.
+                string error = client.Error;
+                var response = await DoRequest("MOB_STORE_CLIENT_LOG", client.ClientID, null, new JObject { { "type", "error" }, { "msg", client.VERSION + "." + client.REVISION + " - " + client.OSVERSION + " - " + error } }, null);
+                // The sent text is cleared only after a successful upload, so a failed send is
+                // retried in the next cycle, and errors added during the send stay for it.
                 if (response.Success)
-                    client.Error = "";
+                    client.Error = client.Error.Substring(error.Length);
             }
         }
 
@@ -286,16 +287,16 @@ namespace VGRecoveryServer.Common.Client
                         }
                         else
                         {
-                            command = "?cmd=" + command;
+                            string query = "?cmd=" + command;
 
                             if (cid != null)
                             {
-                                command += "&cid=" + cid;
+                                query += "&cid=" + cid;
                             }
 
                             if (guid != null)
                             {
-                                command += "&guid=" + guid;
+                                query += "&guid=" + guid;
                             }
 
                             if (parameter != null)
@@ -303,10 +304,10 @@ namespace VGRecoveryServer.Common.Client
                                 {
                                     string key = param.Key;
                                     JToken value = param.Value;
-                                    command += "&" + key + "=" + (string)value;
+                                    query += "&" + key + "=" + (string)value;
                                 }
 
-                            string reqString = url + (includeSession && sessionID != null ? "(S(" + sessionID + "))/" : "") + target + command;
+                            string reqString = url + (includeSession && sessionID != null ? "(S(" + sessionID + "))/" : "") + target + query;
                             result = await (await client.PostAsync(reqString, new ByteArrayContent(body))).Content.ReadAsStringAsync();
                         }
 
