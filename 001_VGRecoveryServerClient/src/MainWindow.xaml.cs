@@ -372,7 +372,11 @@ namespace VGRecoveryServer.Client
                     chunkBytes = (uint)read;
                 }
                 fs.Close();
-
+                if (read == 0)
+                {
+                    mode = 0;
+                    return null;
+                }
 
                 for(int i = 1; i < read; i++)
                 {
@@ -431,6 +435,7 @@ namespace VGRecoveryServer.Client
                     return null;
                 }
                 bool passed = false;
+                bool[] readPassed = new bool[BUFFER_READ_ATTEMPTS];
                 for (int a = 0; a < BUFFER_READ_ATTEMPTS; a++)
                 {
                     if (raw.ReadSectors((cursor) * (long)size) == 0)
@@ -452,6 +457,7 @@ namespace VGRecoveryServer.Client
                             }
                         }
                         passed = true;
+                        readPassed[a] = true;
                     }
                 }
                 if (!passed)
@@ -467,6 +473,10 @@ namespace VGRecoveryServer.Client
                     byte[] usageCount = new byte[256];
                     for (int d = 0; d < BUFFER_READ_ATTEMPTS; d++)
                     {
+                        if (!readPassed[d])
+                        {
+                            continue;
+                        }
                         usageCount[buffers[d, c]]++;
                         if (usageCount[buffers[d, c]] > highestValue)
                         {
@@ -747,7 +757,7 @@ namespace VGRecoveryServer.Client
                             }
                             RemoveFilesFromList(filesToRemove);
                         }
-                        AddFilesToServer(addFile);
+                        await AddFilesToServer(addFile);
                     }
                     if (foundEmptyFiles)
                     {
@@ -843,11 +853,12 @@ namespace VGRecoveryServer.Client
                 Connector.ErrorOccured(ex);
             }
         }
-        private void ButtonAddDrivesOk_Click(object sender, RoutedEventArgs e)
+        private async void ButtonAddDrivesOk_Click(object sender, RoutedEventArgs e)
         {
             try
             {
                 IEnumerable<RequestTypeSessionFile> addFile = DrivesList.SelectedItems.Cast<RequestTypeSessionFile>();
+                List<Task> adds = new List<Task>();
 
                 foreach (RequestTypeSessionFile file in addFile)
                 {
@@ -857,9 +868,10 @@ namespace VGRecoveryServer.Client
                         continue;
                     }
 
-                    AddFilesToServer(new List<RequestTypeSessionFile> { file });
+                    adds.Add(AddFilesToServer(new List<RequestTypeSessionFile> { file }));
                 }
                 PopupSelectDrive.IsOpen = false;
+                await Task.WhenAll(adds);
             }
             catch (Exception ex)
             {
@@ -1059,22 +1071,22 @@ namespace VGRecoveryServer.Client
                 Connector.ErrorOccured(ex);
             }
         }
-        private void MenueAddFiles_Click(object sender, RoutedEventArgs e)
+        private async void MenueAddFiles_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                OpenFileChooser(FileItemType.FILE);
+                await OpenFileChooser(FileItemType.FILE);
             }
             catch (Exception ex)
             {
                 Connector.ErrorOccured(ex);
             }
         }
-        private void MenueAddPattern_Click(object sender, RoutedEventArgs e)
+        private async void MenueAddPattern_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                OpenFileChooser(FileItemType.PATTERN);
+                await OpenFileChooser(FileItemType.PATTERN);
             }
             catch (Exception ex)
             {
