@@ -16,9 +16,9 @@ namespace VGRecoveryServer.Client
         {
             // The using block holds the mutex until Run returns, so a second start is refused for
             // the whole session.
-            using (VGJRMutex ex = new VGJRMutex(null, "AppStartWin"))
+            using (VGJRMutex mutex = new VGJRMutex(null, "AppStartWin"))
             {
-                if (!ex.Successfull)
+                if (!mutex.Successfull)
                 {
                     MessageBox.Show(VGRecoveryServer.Client.Properties.Resources.APPLICATION_IS_ALREADY_RUNNING, VGRecoveryServer.Client.Properties.Resources.MSG_INFO, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     if (Application.Current != null)

@@ -222,17 +222,17 @@ namespace VGRecoveryServer.Client
             }
             
         }
-        public void ShowMessage(String title, String message, bool error)
+        public void ShowMessage(String message, String title, bool error)
         {
             try
             {
                 if (!error)
                 {
-                    MessageBox.Show(title, message, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(message, title, MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
                 {
-                    MessageBox.Show(title, message, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(message, title, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             catch (Exception e)
@@ -291,8 +291,8 @@ namespace VGRecoveryServer.Client
 
                 if (response.Success)
                 {
-                    List<String> sessions = response.Response["sessions"].ToObject<List<String>>();
-                    foreach (string session in sessions)
+                    List<String> uploadSessions = response.Response["sessions"].ToObject<List<String>>();
+                    foreach (string session in uploadSessions)
                     {
                         String lastID = "";
                         String token = "";
@@ -510,19 +510,19 @@ namespace VGRecoveryServer.Client
                 ButtonImagesCheckout.Tag = null;
                 if (guid != null)
                 {
-                    var speedCall = await Connector.DoRequest("MOB_GETGROUPCOUNT", null, guid);
-                    if (speedCall.Success)
+                    var response = await Connector.DoRequest("MOB_GETGROUPCOUNT", null, guid);
+                    if (response.Success)
                     {
-                        int count = speedCall.PropertyInt("count");
+                        int count = response.PropertyInt("count");
                         ListGroupsPanel.Visibility = Visibility.Visible;
                         MenueLogin.IsEnabled = false;
                         for (int i = 0; i <= count; i++)
                         {
                             ImageGroupType group = new ImageGroupType(guid, i);
-                            speedCall = await Connector.DoRequest("MOB_GETGROUPINFO", null, guid, new JObject(new JProperty("group", i)));
-                            if (speedCall.Success)
+                            response = await Connector.DoRequest("MOB_GETGROUPINFO", null, guid, new JObject(new JProperty("group", i)));
+                            if (response.Success)
                             {
-                                List<ResponseTypeImage> imagelist = speedCall.Response["images"].ToObject<List<ResponseTypeImage>>();
+                                List<ResponseTypeImage> imagelist = response.Response["images"].ToObject<List<ResponseTypeImage>>();
                                 foreach (ResponseTypeImage image in imagelist)
                                 {
                                     ImageType img = new ImageType(group, image.id, image.ch, image.wd + "x" + image.ht);
@@ -1048,13 +1048,13 @@ namespace VGRecoveryServer.Client
                 {
                     try
                     {
-                        Class1 CLASS = new Class1();
-                        int status = CLASS.Init((sbyte)allDrives[c].RootDirectory.ToString().ToCharArray(0, 1)[0]);
+                        Class1 raw = new Class1();
+                        int status = raw.Init((sbyte)allDrives[c].RootDirectory.ToString().ToCharArray(0, 1)[0]);
                         if (status == 0)
                         {
-                            uint bytesPerSector = CLASS.GetBytesPerSector();
-                            long sectorsCount = ((long)CLASS.GetSectorsPerCluster()) * ((long)CLASS.GetTotalNumberOfClusters());
-                            CLASS.Close();
+                            uint bytesPerSector = raw.GetBytesPerSector();
+                            long sectorsCount = ((long)raw.GetSectorsPerCluster()) * ((long)raw.GetTotalNumberOfClusters());
+                            raw.Close();
 
                             driveList.Add(new RequestTypeSessionFile(sectorsCount, (int)bytesPerSector, allDrives[c].RootDirectory.ToString() + " (" + allDrives[c].TotalSize.GetFormattedStorageSize() + " " + allDrives[c].DriveType.ToString() + ")", allDrives[c].RootDirectory.ToString(), FileItemType.DRIVE));
                         }
@@ -1263,7 +1263,7 @@ namespace VGRecoveryServer.Client
             }
         }
 
-        private async void ButtonSessionDelete_Click(object sender, RoutedEventArgs ex)
+        private async void ButtonSessionDelete_Click(object sender, RoutedEventArgs e)
         {
 
             try
@@ -1289,9 +1289,9 @@ namespace VGRecoveryServer.Client
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                Connector.ErrorOccured(e);
+                Connector.ErrorOccured(ex);
             }
         }
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

@@ -16,9 +16,9 @@ namespace VGRecoveryServer.Common.Tests
         public bool HeaderExpired;
         public string Version = "W3.5";
 
-        public void ShowMessage(String title, String message, bool error)
+        public void ShowMessage(String message, String title, bool error)
         {
-            Messages.Add(title);
+            Messages.Add(message);
         }
 
         public void UpdateAvailable()

@@ -257,7 +257,7 @@ namespace VGRecoveryServer.Common.Client
                 // including a blank body, causes another attempt.
                 do
                 {
-                    using (HttpClient client = new HttpClient())
+                    using (HttpClient httpClient = new HttpClient())
                     {
                         string result;
                         if (body == null)
@@ -283,7 +283,7 @@ namespace VGRecoveryServer.Common.Client
 
                             // A known session ID is put into the path as "(S(id))/" in front of
                             // the target.
-                            result = await (await client.PostAsync(url + (includeSession && sessionID != null ? "(S(" + sessionID + "))/" : "") + target, new StringContent(parameter.ToString()))).Content.ReadAsStringAsync();
+                            result = await (await httpClient.PostAsync(url + (includeSession && sessionID != null ? "(S(" + sessionID + "))/" : "") + target, new StringContent(parameter.ToString()))).Content.ReadAsStringAsync();
                         }
                         else
                         {
@@ -308,7 +308,7 @@ namespace VGRecoveryServer.Common.Client
                                 }
 
                             string reqString = url + (includeSession && sessionID != null ? "(S(" + sessionID + "))/" : "") + target + query;
-                            result = await (await client.PostAsync(reqString, new ByteArrayContent(body))).Content.ReadAsStringAsync();
+                            result = await (await httpClient.PostAsync(reqString, new ByteArrayContent(body))).Content.ReadAsStringAsync();
                         }
 
                         JObject jsonResult;
@@ -324,7 +324,7 @@ namespace VGRecoveryServer.Common.Client
                         if (response.State == ResponseState.ERROR)
                         {
                             setCloudError();
-                            this.client.ShowMessage(VGRecoveryServer.Common.Properties.Resources.MSG_ERROR_OCCURED + (response.PropertyExists("error") ? response.Property("error") : "UNKNOWN"), VGRecoveryServer.Common.Properties.Resources.MSG_INFO, true);
+                            client.ShowMessage(VGRecoveryServer.Common.Properties.Resources.MSG_ERROR_OCCURED + (response.PropertyExists("error") ? response.Property("error") : "UNKNOWN"), VGRecoveryServer.Common.Properties.Resources.MSG_INFO, true);
                         }
 
                         // Any response carrying "si" replaces the session ID used by later

@@ -16,7 +16,7 @@ namespace VGRecoveryServer.Common.Client
 	/// </summary>
 	public interface IClient
 	{
-		void ShowMessage(String title, String message, bool error);
+		void ShowMessage(String message, String title, bool error);
 		void UpdateAvailable();
 		/// <summary>
 		/// These return Task so callers can await the UI work.
