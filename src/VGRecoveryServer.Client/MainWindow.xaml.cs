@@ -347,8 +347,7 @@ namespace VGRecoveryServer.Client
         {
             try
             {
-                long size = 1;
-                uint chunkBytes = ((uint)chunkSize) * ((uint)size);
+                uint chunkBytes = (uint)chunkSize;
                 byte[] result = new byte[chunkBytes];
                 bool blockHasDifference = false;
                 if (!File.Exists(fileCode))
@@ -423,7 +422,7 @@ namespace VGRecoveryServer.Client
                 }
 
                 uint size = raw.GetBytesPerSector();
-                uint chunkBytes = ((uint)chunkSize) * ((uint)size);
+                uint chunkBytes = (uint)chunkSize * size;
                 byte[,] buffers = new byte[BUFFER_READ_ATTEMPTS, chunkBytes];
                 byte[] result = new byte[chunkBytes];
                 bool blockHasDifference = false;
@@ -438,7 +437,7 @@ namespace VGRecoveryServer.Client
                 bool[] readPassed = new bool[BUFFER_READ_ATTEMPTS];
                 for (int a = 0; a < BUFFER_READ_ATTEMPTS; a++)
                 {
-                    if (raw.ReadSectors((cursor) * (long)size) == 0)
+                    if (raw.ReadSectors(cursor * size) == 0)
                     {
                         unsafe
                         {
@@ -729,8 +728,7 @@ namespace VGRecoveryServer.Client
                 dlg.Multiselect = type != FileItemType.PATTERN;
                 dlg.Title = type != FileItemType.PATTERN ? Properties.Resources.OPENFILE_DAMAGED : Properties.Resources.OPENFILE_PATTERN;
 
-                Nullable<bool> result = dlg.ShowDialog();
-                if (result == true)
+                if (dlg.ShowDialog() == true)
                 {
                     List<RequestTypeSessionFile> addFile = new List<RequestTypeSessionFile>();
                     foreach (string fileToPick in dlg.FileNames)
@@ -1053,7 +1051,7 @@ namespace VGRecoveryServer.Client
                         if (status == 0)
                         {
                             uint bytesPerSector = raw.GetBytesPerSector();
-                            long sectorsCount = ((long)raw.GetSectorsPerCluster()) * ((long)raw.GetTotalNumberOfClusters());
+                            long sectorsCount = (long)raw.GetSectorsPerCluster() * raw.GetTotalNumberOfClusters();
                             raw.Close();
 
                             driveList.Add(new RequestTypeSessionFile(sectorsCount, (int)bytesPerSector, allDrives[c].RootDirectory.ToString() + " (" + allDrives[c].TotalSize.GetFormattedStorageSize() + " " + allDrives[c].DriveType.ToString() + ")", allDrives[c].RootDirectory.ToString(), FileItemType.DRIVE));

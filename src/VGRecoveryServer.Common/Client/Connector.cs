@@ -302,9 +302,7 @@ namespace VGRecoveryServer.Common.Client
                             if (parameter != null)
                                 foreach (var param in parameter)
                                 {
-                                    string key = param.Key;
-                                    JToken value = param.Value;
-                                    query += "&" + key + "=" + (string)value;
+                                    query += "&" + param.Key + "=" + (string)param.Value;
                                 }
 
                             string reqString = url + (includeSession && sessionID != null ? "(S(" + sessionID + "))/" : "") + target + query;
@@ -462,11 +460,9 @@ namespace VGRecoveryServer.Common.Client
         public void ErrorOccured(Exception ex)
         {
             if (ex == null) return;
-            string error = client.Error;
             // Errors accumulate in client.Error, separated by " --- ", until SendError uploads
             // them.
-            error += " --- " + VGRSCommonUtils.GetExceptionString(ex);
-            client.Error = error;
+            client.Error += " --- " + VGRSCommonUtils.GetExceptionString(ex);
         }
 
     }
