@@ -144,12 +144,12 @@ namespace VGRecoveryServer.Common.Tests
         {
             TestClient client = new TestClient();
             Connector connector = await fixture.Start(client);
-            string guid = await fixture.NewSession(connector, client.ClientID, Enumerable.Range(1, 4).Select(i => new RequestTypeSessionFile(10, 1, (i + ".jpg").ToBase64(), ("C:\\" + i + ".jpg").ToBase64(), FileItemType.FILE)));
+            string guid = await fixture.NewSession(connector, client.ClientID, Enumerable.Range(1, RecoveryServer.TRIAL_FILE_LIMIT + 1).Select(i => new RequestTypeSessionFile(10, 1, (i + ".jpg").ToBase64(), ("C:\\" + i + ".jpg").ToBase64(), FileItemType.FILE)));
 
             ServerResponse response = await connector.DoRequest("MOB_STARTUPLOAD", null, guid);
 
             Assert.Equal(ResponseState.ERROR, response.State);
-            Assert.Equal("3", response.Property("trial"));
+            Assert.Equal(RecoveryServer.TRIAL_FILE_LIMIT.ToString(), response.Property("trial"));
             Assert.Equal("An error occurred: " + response.Property("error"), Assert.Single(client.Messages));
             Assert.Equal(CloudState.ERROR, connector.CloudState);
         }
@@ -237,7 +237,7 @@ namespace VGRecoveryServer.Common.Tests
         [Fact]
         public async Task SendError_ReachesServerLogAndIsCleared_StaysWhenSendFails()
         {
-            // Job 14: the error gathered before start-up is sent by the loop that StartBackgroundDeamon starts.
+            // The error gathered before start-up is sent by the loop that StartBackgroundDeamon starts.
             TestClient client = new TestClient { Error = " --- sent" };
             Connector connector = await fixture.Start(client);
 

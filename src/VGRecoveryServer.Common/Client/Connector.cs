@@ -345,7 +345,7 @@ namespace VGRecoveryServer.Common.Client
                 Exception exn = new Exception("Maximale Anzahl an Retries überschritten: " + retryCount);
                 ErrorOccured(exn);
                 // This throw is caught by the catch below. Callers therefore receive a response
-                // with state "4" rather than an exception.
+                // with state NETWORK rather than an exception.
                 throw exn;
             }
             catch (Exception)
@@ -354,13 +354,13 @@ namespace VGRecoveryServer.Common.Client
                 // path segment.
                 setCloudError();
                 sessionID = null;
-                return new ServerResponse(new JObject { { "st", "4" } });
+                return new ServerResponse(new JObject { { "st", ((int)ResponseState.NETWORK).ToString() } });
             }
             finally
             {
                 // This only decrements above zero, so an error set during the request (-1)
-                // outlives it. For example, two requests in flight give 2 (UPLOAD) and then 0
-                // (READY) once both end.
+                // outlives it. For example, two requests in flight give 2 (LOAD) and then 0
+                // (OK) once both end.
                 lock (cloudUploadCounter)
                     if (cloudUploadCounter.Value > 0)
                         cloudUploadCounter.Value--;
